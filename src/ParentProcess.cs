@@ -1,0 +1,48 @@
+using System;
+using System.Diagnostics;
+using System.Management;
+
+public static class ParentProcess
+{
+    public static int GetID(int processID) {
+        return Process.GetProcessById(processID).Parent().Id;
+    }
+
+    /// <summary>
+    /// Any failure in the lookup chain yields null, which Initialize treats as "no correction".
+    /// </summary>
+    public static string GetOriginalUser() {
+        try {
+
+            int currentID = Process.GetCurrentProcess().Id;
+            int parentID = ParentProcess.GetID(currentID);
+            string user = ParentProcess.GetOwner(parentID);
+
+
+            return user;
+        }
+        catch (Exception) {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Queries WMI for the process and returns the first owner name GetOwner reports with return
+    /// code 0. When no row succeeds it returns "NO OWNER", never null.
+    /// </summary>
+    public static string GetOwner(int processId) {
+        string Query = "Select * From Win32_Process Where ProcessID = " + processId;
+        ManagementObjectSearcher searcher = new ManagementObjectSearcher(Query);
+        ManagementObjectCollection moc = searcher.Get();
+        foreach (ManagementObject mo in moc) {
+            string[] OwnerInfo = new string[] { string.Empty };
+            // GetOwner fills OwnerInfo[0] with the user name. A nonzero return means no owner was
+            // read, so the next row is tried.
+            int RC = Convert.ToInt32(mo.InvokeMethod("GetOwner", OwnerInfo));
+            if (RC != 0)
+                continue;
+            return OwnerInfo[0];
+        }
+        return "NO OWNER";
+    }
+}
