@@ -46,3 +46,18 @@ public static class ParentProcess
         return "NO OWNER";
     }
 }
+
+public static class ProcessExtensions
+{
+    /// <summary>
+    /// Reads the parent's id from WMI's Win32_Process.ParentProcessId and returns that process.
+    /// </summary>
+    public static Process Parent(this Process process) {
+        string Query = "Select ParentProcessId From Win32_Process Where ProcessID = " + process.Id;
+        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(Query)) {
+            foreach (ManagementObject mo in searcher.Get())
+                return Process.GetProcessById(Convert.ToInt32(mo["ParentProcessId"]));
+        }
+        throw new ArgumentException("No process with id " + process.Id);
+    }
+}
