@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text;
+using TimeStudioUpdater.Properties;
 using TimeStudioUpdater.Src.Copied;
 
 namespace TimeStudioUpdater
@@ -72,7 +73,7 @@ namespace TimeStudioUpdater
 
             string response = "";
             try {
-                string url = "https://reports.example/Reporting/uploadInstallationReport?success=" + (success ? "true" : "false");
+                string url = Settings.Default.ReportServer + "?success=" + (success ? "true" : "false");
 
                 using (WebClient client = new WebClient()) {
                     // UploadFile posts the file as multipart form data, and the reply bytes are
