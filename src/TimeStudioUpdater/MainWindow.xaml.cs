@@ -363,6 +363,9 @@ namespace TimeStudioUpdater
                         var calledConfigFilepath = Path.Combine(SystemPaths.TimeStudio, "called.config");
                         File.WriteAllText(calledConfigFilepath, "exit");
 
+                        // restart time studio, also when the update fails from here on
+                        mainExe = Path.Combine(installationInfo.path, "TimeStudio.exe");
+
                         // show ui again when in semi silent mode
                         if (Environment.GetCommandLineArgs().Contains("-semisilent"))
                         {
@@ -432,13 +435,12 @@ namespace TimeStudioUpdater
                                     File.Copy(tempFilepath, installTo, true);
                                 }
                             }
-                            catch (Exception e) // ignore errors from updater files because open for a while after running
+                            catch (Exception) // ignore errors from updater files because open for a while after running
                             {
                                 if (!Path.GetFileName(installTo).Contains("TimeStudioUpdater."))
                                 {
                                     Log.Add("Error: could not move file to: " + installTo);
-                                    Shutdown(e);
-                                    return;
+                                    throw;
                                 }
                             }
                         }
@@ -456,9 +458,6 @@ namespace TimeStudioUpdater
 
 
 
-
-                    // restart time studio
-                    mainExe = Path.Combine(installationInfo.path, "TimeStudio.exe");
 
                     // register and create links
                     if (DoCreateShortcutsAndStartup)
