@@ -17,7 +17,8 @@ public static class ParentProcess
             int currentID = Process.GetCurrentProcess().Id;
             int parentID = ParentProcess.GetID(currentID);
             string user = ParentProcess.GetOwner(parentID);
-
+            if (user == "NO OWNER")
+                return null;
 
             return user;
         }
@@ -32,16 +33,17 @@ public static class ParentProcess
     /// </summary>
     public static string GetOwner(int processId) {
         string Query = "Select * From Win32_Process Where ProcessID = " + processId;
-        ManagementObjectSearcher searcher = new ManagementObjectSearcher(Query);
-        ManagementObjectCollection moc = searcher.Get();
-        foreach (ManagementObject mo in moc) {
-            string[] OwnerInfo = new string[] { string.Empty };
-            // GetOwner fills OwnerInfo[0] with the user name. A nonzero return means no owner was
-            // read, so the next row is tried.
-            int RC = Convert.ToInt32(mo.InvokeMethod("GetOwner", OwnerInfo));
-            if (RC != 0)
-                continue;
-            return OwnerInfo[0];
+        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(Query))
+        using (ManagementObjectCollection moc = searcher.Get()) {
+            foreach (ManagementObject mo in moc) using (mo) {
+                string[] OwnerInfo = new string[] { string.Empty };
+                // GetOwner fills OwnerInfo[0] with the user name. A nonzero return means no owner was
+                // read, so the next row is tried.
+                int RC = Convert.ToInt32(mo.InvokeMethod("GetOwner", OwnerInfo));
+                if (RC != 0)
+                    continue;
+                return OwnerInfo[0];
+            }
         }
         return "NO OWNER";
     }
