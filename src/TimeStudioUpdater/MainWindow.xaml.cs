@@ -245,7 +245,7 @@ namespace TimeStudioUpdater
             // start install/update
             var thread = new Thread(async () =>
             {
-                var mainExe = (string)null;
+                string mainExe = null;
                 try
                 {
                     var serverPathInfo = Settings.Default.UpdateServer;
