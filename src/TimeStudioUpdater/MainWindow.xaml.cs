@@ -404,7 +404,7 @@ namespace TimeStudioUpdater
                             Log.Add($"Cannot update because files are locked:");
                             lockedFiles.ForEach(f => { Log.Add($" > {f}"); });
                             Log.Add($"Restarting Time Studio anyways");
-                            RestartTimeStudio(Path.Combine(installationInfo.path, "TimeStudio.exe"));
+                            RestartTimeStudio(mainExe);
                             Thread.Sleep(2000);
                             Shutdown(new Exception("Cannot update because files are locked"));
                             return;
